@@ -299,15 +299,17 @@ internal sealed class SetupWizardForm : Form
 
         var doneDetails = new Label
         {
-            Text = "• Servis Durumu:  SynoRaAgent (SYSTEM olarak çalışıyor)\r\n" +
-                   "• Yönetim Merkezi:  " + cfg.ServerUrl + "\r\n" +
-                   "• Windows Defender Devralma ve Tamper Koruması:  Etkin\r\n" +
-                   "• USB / IoT Cihaz Denetimi ve Karantina Kalkanı:  Etkin",
             Font = new Font("Segoe UI", 9.5f, FontStyle.Regular),
             ForeColor = InkMuted,
             Location = new Point(24, 104),
             Size = new Size(565, 96)
         };
+        // Filled when the page is shown, since OnPrimaryClick may replace cfg.ServerUrl before that.
+        pageDone.VisibleChanged += (s, e) => doneDetails.Text =
+                   "• Servis Durumu:  SynoRaAgent (SYSTEM olarak çalışıyor)\r\n" +
+                   "• Yönetim Merkezi:  " + cfg.ServerUrl + "\r\n" +
+                   "• Windows Defender Devralma ve Tamper Koruması:  Etkin\r\n" +
+                   "• USB / IoT Cihaz Denetimi ve Karantina Kalkanı:  Etkin";
 
         chkOpenUi = new CheckBox
         {
