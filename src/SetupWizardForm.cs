@@ -340,7 +340,7 @@ internal sealed class SetupWizardForm : Form
     {
         // AutoCheck is off so clicks cannot clear the box; the list always shows every feature as
         // included and is not read by the install.
-        var box = new CheckBox
+        return new CheckBox
         {
             Text = text,
             Checked = true,
@@ -350,7 +350,6 @@ internal sealed class SetupWizardForm : Form
             Location = new Point(22, y),
             Size = new Size(570, 24)
         };
-        return box;
     }
 
     // Kart çerçevesi
@@ -476,7 +475,7 @@ internal sealed class SetupWizardForm : Form
         if (IsDisposed) return;
         if (InvokeRequired)
         {
-            try { BeginInvoke((Delegate)a); } catch { }
+            try { BeginInvoke(a); } catch { }
         }
         else
         {
