@@ -262,7 +262,7 @@ internal sealed class SetupWizardForm : Form
             Multiline = true,
             ReadOnly = true,
             ScrollBars = ScrollBars.Vertical,
-            BackColor = ColorTranslator.FromHtml("#0B1C30"),
+            BackColor = Ink,
             ForeColor = ColorTranslator.FromHtml("#DCE9FF"),
             Font = new Font("Consolas", 8.75f),
             BorderStyle = BorderStyle.FixedSingle
